@@ -13,6 +13,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
             _aTimer.Elapsed += OnTimedEvent;
             _aTimer.AutoReset = true;
             _aTimer.Enabled = true;
+            Resto.Front.Api.PluginContext.Log.Info("Hold transactions cleanup timer set.");
         }
 
         private static void OnTimedEvent(Object source, ElapsedEventArgs e)

@@ -51,7 +51,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
         // for SetDeliveryCustomerAuthorizedInIikoBiz
         private static ICredentials _credentials;
 
-        public static readonly SerializableCache<Guid, DateTime> HoldTransactionsCache = new SerializableCache<Guid, DateTime>(PluginContext.Integration.GetDataStorageDirectoryPath() +  "\\holdTransactionsCache.json");
+        public static readonly SerializableCache<Guid, DateTime> HoldTransactionsCache = new SerializableCache<Guid, DateTime>(System.IO.Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "holdTransactionsCache.json"));
         
         #endregion
         
@@ -787,7 +787,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
                     Success = true,
                     Params = new Dictionary<String, Object>
                     {
-                        { "customerId", posClients[0].Id},
+                        { "customerId", client.Id},
                         { "customerName", _customerInfo.Name},
                         { "wallet", walletInfo != null ? new WalletToReturn(walletInfo) : new WalletToReturn()},
                         { "pointsEnabled", walletInfo != null && walletInfo.Balance > 0},
@@ -960,6 +960,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
                 {
                     ITerminalsGroup terminalsGroup = PluginContext.Operations.GetHostTerminalsGroup();
                     TerminalGroupId = terminalsGroup.Id;
+                    _credentials = PluginContext.Operations.AuthenticateByPin(Settings.Default.iikoUserPin);
 
                     PluginContext.Log.Info("Group\n" + JsonConvert.SerializeObject(terminalsGroup));
                     
