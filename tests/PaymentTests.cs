@@ -84,12 +84,12 @@ namespace Tests
             var paid = Guid.Parse(stand.HoldPayment(Stand.Anna, 20000));
             stand.Success("changePayments", new { transportOrderId = Stand.TransportDelivery, sum = 20000, holdTransactionId = paid });
 
-            CancelHoldTransactionsTimer._aTimer.Interval = 500;
+            CancelHoldTransactionsTimer._aTimer.AutoReset = false;
+            CancelHoldTransactionsTimer._aTimer.Interval = 100;
             for (var i = 0; i < 100 && IIkoCard5Plugin.HoldTransactionsCache.KeyValuePair.Any(x => x.Key == expired || x.Key == paid); i++)
             {
                 Thread.Sleep(100);
             }
-            CancelHoldTransactionsTimer._aTimer.Stop();
 
             Assert.DoesNotContain(IIkoCard5Plugin.HoldTransactionsCache.KeyValuePair, x => x.Key == expired || x.Key == paid);
             Assert.Equal("Cancelled", (string)stand.Transport.Holds[expired]["state"]);

@@ -65,9 +65,12 @@ namespace Stubs
 
         public ICredentials AuthenticateByPin(string pin)
         {
-            var user = Users.FirstOrDefault(x => x.Pin == pin)
-                ?? throw new InvalidOperationException("No user with this PIN.");
-            var credentials = new HostCredentials { UserName = user.Name };
+            if (Users.All(x => x.Pin != pin))
+            {
+                throw new InvalidOperationException("No user with this PIN.");
+            }
+
+            var credentials = new HostCredentials();
             _issuedCredentials.Add(credentials);
             return credentials;
         }
@@ -183,7 +186,6 @@ namespace Stubs
 
     public class HostCredentials : ICredentials
     {
-        public string UserName { get; set; }
     }
 
     public class HostClient : IClient
