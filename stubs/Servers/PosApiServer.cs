@@ -51,8 +51,7 @@ namespace Stubs
             }
 
             var paymentsRequest = JObject.Parse(body)["request"];
-            var orderId = (Guid)paymentsRequest["orderId"];
-            var order = (HostOrder)_host.TryGetOrderById(orderId) ?? throw new Exception($"Order {orderId} not found.");
+            var order = (HostOrder)_host.GetOrderById((Guid)paymentsRequest["orderId"]);
             var campaigns = order.CustomerIds.Count == 0
                 ? new List<Guid>()
                 : paymentsRequest["paymentMarketingCampaigns"].ToObject<List<Guid>>();

@@ -54,7 +54,6 @@ namespace Stubs
                 throw new StubServerError(401, "Unauthorized.");
             }
 
-            var organizationIds = body["organizationIds"]?.ToObject<List<Guid>>();
             if (body["organizationId"] != null && Find("organizations", (Guid)body["organizationId"]) == null)
             {
                 throw new Exception($"Organization {body["organizationId"]} not found.");
@@ -63,6 +62,7 @@ namespace Stubs
             switch (path)
             {
                 case "/api/1/organizations":
+                    var organizationIds = body["organizationIds"]?.ToObject<List<Guid>>();
                     return Command(new JObject
                     {
                         ["organizations"] = new JArray(Data["organizations"]
