@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using LormeDor.Front.Plugin.IIkoCard5;
 using LormeDor.Front.Plugin.IIkoCard5.Properties;
+using Stubs;
 using Xunit;
 
 namespace Tests
@@ -68,6 +71,50 @@ namespace Tests
             Assert.Equal(2000m, stand.Balance(Stand.AnnaPhone));
             Assert.Single(stand.Transport.Tokens);
             Assert.Single(stand.Pos.Tokens);
+        }
+
+        [Theory]
+        [InlineData(false, 2, 1)]
+        [InlineData(true, 3, 4)]
+        public void ClientsFetchOneNewTokenAndStopWhenTheServerKeepsRefusing(bool issuesTokens, int transportRequests, int posRequests)
+        {
+            using var stand = new Stand();
+            using var server = new RefusingServer("http://localhost:7103", issuesTokens);
+            Settings.Default["BaseUrl"] = Settings.Default["PosUrl"] = "http://localhost:7103";
+
+            Assert.ThrowsAny<Exception>(() => new TransportApiClient().GetOrganizations());
+            Assert.Equal(transportRequests, server.Requests);
+            server.Requests = 0;
+            Assert.ThrowsAny<Exception>(() => new POSApiClient().GetPayments(Guid.Parse(Stand.TableOfAnna), Guid.Empty));
+            Assert.Equal(posRequests, server.Requests);
+        }
+
+        /// <summary>
+        /// Answers 401 to every call but the token requests, which it answers only when it issues tokens
+        /// </summary>
+        private sealed class RefusingServer : StubServer
+        {
+            private readonly bool _issuesTokens;
+
+            public RefusingServer(string url, bool issuesTokens) : base(url) => _issuesTokens = issuesTokens;
+
+            public int Requests { get; set; }
+
+            protected override object Handle(HttpListenerRequest request, string body)
+            {
+                Requests++;
+                if (_issuesTokens && request.Url.AbsolutePath == "/api/1/access_token")
+                {
+                    return new { token = "token" };
+                }
+
+                if (_issuesTokens && request.Url.AbsolutePath == "/api/v1/getAccessToken")
+                {
+                    return "token";
+                }
+
+                throw new StubServerError(401, "Unauthorized.");
+            }
         }
     }
 }

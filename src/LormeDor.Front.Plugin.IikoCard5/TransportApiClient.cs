@@ -47,7 +47,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
             PluginContext.Log.Info($"Requests timeout changed to {_webClient.Timeout}");
         }
 
-        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject)
+        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject, bool tokenRefreshed = false)
         {
             try
             {
@@ -70,10 +70,10 @@ namespace LormeDor.Front.Plugin.IIkoCard5
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                     if (jsonString.Contains($"Login {ApiKey} is not authorized."))
                         throw new Exception($"Login {ApiKey} is not authorized.");
-                    else
+                    else if (!tokenRefreshed)
                     {
                         GetToken();
-                        return await Request(url, requestObject);
+                        return await Request(url, requestObject, true);
                     }
 
                 return new KeyValuePair<HttpStatusCode, string>(response.StatusCode, jsonString);
@@ -114,7 +114,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
 
             _token = string.Empty;
             var result =
-                Request("/api/1/access_token", new AccessTokenRequest(ApiKey))
+                Request("/api/1/access_token", new AccessTokenRequest(ApiKey), true)
                     .Result;
             if (result.Key == HttpStatusCode.OK)
             {

@@ -46,7 +46,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
             PluginContext.Log.Info($"Requests timeout changed to {_webClient.Timeout}");
         }
 
-        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject)
+        private async Task<KeyValuePair<HttpStatusCode, string>> Request<T>(string url, T requestObject, bool tokenRefreshed = false)
         {
             try
             {
@@ -83,8 +83,11 @@ namespace LormeDor.Front.Plugin.IIkoCard5
                         throw new Exception($"Wrong user name [{Settings.Default.PosUserName}] or password.");
                     }
 
-                    GetToken();
-                    return await Request(url, requestObject);
+                    if (!tokenRefreshed)
+                    {
+                        GetToken();
+                        return await Request(url, requestObject, true);
+                    }
                 }
 
                 return new KeyValuePair<HttpStatusCode, string>(response.StatusCode, repsonseString);
@@ -117,7 +120,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
             if (_logging) { PluginContext.Log.Info("GetToken method."); }
 
             _token = string.Empty;
-            var request = Request($"/api/v1/getAccessToken?userName={Uri.EscapeDataString(Settings.Default.PosUserName ?? string.Empty)}&password={Uri.EscapeDataString(Settings.Default.PosPassword ?? string.Empty)}", new object { });
+            var request = Request($"/api/v1/getAccessToken?userName={Uri.EscapeDataString(Settings.Default.PosUserName ?? string.Empty)}&password={Uri.EscapeDataString(Settings.Default.PosPassword ?? string.Empty)}", new object { }, true);
             var response = request.Result;
 
             if (response.Key == HttpStatusCode.OK)
