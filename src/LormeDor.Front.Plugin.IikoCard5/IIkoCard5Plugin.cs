@@ -882,7 +882,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
             return transportOrders.First();
         }
 
-        private bool CheckRequestStatus(TransportApiClient transportApiClient, Guid correctionId, bool onlyOneRequest = false)
+        private bool CheckRequestStatus(TransportApiClient transportApiClient, Guid correlationId, bool onlyOneRequest = false)
         {
             int attempt = 0;
             string status;
@@ -893,7 +893,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
                 {
                     Thread.Sleep(500);
                 }
-                status = transportApiClient.CheckRequestStatus(correctionId);
+                status = transportApiClient.CheckRequestStatus(correlationId);
                 
                 if (onlyOneRequest || status == "Success")
                 {
