@@ -266,7 +266,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
                     TransportApiClient.CancelHoldMoney(Guid.Parse(holdTransactionIdParam.ToString()));
                 }
                     
-                var calculateResponse = Calculate(Guid.Parse(_orderId.ToString()));
+                var calculateResponse = Calculate(_orderId);
 
                 var success = Boolean.Parse(calculateResponse["success"].ToString());
                 if (!success)
@@ -503,7 +503,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
                 }
 
                 IClient client = PluginContext.Operations.GetClientById(Guid.Parse(customerIdParam.ToString()));
-                Guid? _guestId = client?.IikoBizId ?? null;
+                Guid? _guestId = client?.IikoBizId;
                 
                 if (client == null || client.IikoBizId == Guid.Empty)
                 {

@@ -30,7 +30,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
 
             _webClient = new HttpClient
             {
-                BaseAddress = new Uri($"{Settings.Default.PosUrl}"),
+                BaseAddress = new Uri(Settings.Default.PosUrl),
                 Timeout = TimeSpan.FromMinutes(5)
             };
             GetToken();
@@ -40,8 +40,8 @@ namespace LormeDor.Front.Plugin.IIkoCard5
         {
             _webClient = new HttpClient
             {
-                BaseAddress = new Uri($"{Settings.Default.PosUrl}"),
-                Timeout = new TimeSpan(Settings.Default.RequestTimOut * 10000L)
+                BaseAddress = new Uri(Settings.Default.PosUrl),
+                Timeout = new TimeSpan(Settings.Default.RequestTimOut * TimeSpan.TicksPerMillisecond)
             };
             PluginContext.Log.Info($"Requests timeout changed to {_webClient.Timeout}");
         }

@@ -42,7 +42,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
             _webClient = new HttpClient
             {
                 BaseAddress = new Uri(Properties.Settings.Default.BaseUrl),
-                Timeout = new TimeSpan(Properties.Settings.Default.RequestTimOut * 10000L)
+                Timeout = new TimeSpan(Properties.Settings.Default.RequestTimOut * TimeSpan.TicksPerMillisecond)
             };
             PluginContext.Log.Info($"Requests timeout changed to {_webClient.Timeout}");
         }
@@ -259,8 +259,7 @@ namespace LormeDor.Front.Plugin.IIkoCard5
             var result = Request("/api/1/loyalty/iiko/customer/info", request).Result;
             if (result.Key == HttpStatusCode.OK)
             {
-                var response = JsonConvert.DeserializeObject<CustomerInfo>(result.Value);
-                return response;
+                return JsonConvert.DeserializeObject<CustomerInfo>(result.Value);
             }
 
             throw new Exception(JsonConvert.DeserializeObject<ErrorResponse>(result.Value).ErrorDescription);
